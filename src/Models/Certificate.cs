@@ -132,6 +132,17 @@ namespace Get.Front.Plugins.EGift.Models
         Subscription = 3
     }
 
+    /// <summary>
+    /// The service's status codes, as the waiter check-in reads them.
+    /// </summary>
+    public enum CardStatus
+    {
+        NotFound = 1,
+        Redeemed = 2,
+        Expire = 3,
+        Available = 4
+    }
+
     public class CertificateUseResponse
     {
         [JsonProperty("status_code")]
