@@ -58,9 +58,9 @@ namespace EGift.Tests
         /// <summary>
         /// A waiter app's call for the current order.
         /// </summary>
-        public (HttpStatusCode Status, string Body) Waiter(string action, string value = null)
+        public (HttpStatusCode Status, string Body) Waiter(string action, string value = null, Guid? orderId = null)
         {
-            var url = $"http://localhost:{AppSettings.Default.WaiterWebServerPort}/EGift/orders/{Order.Id}/{action}";
+            var url = $"http://localhost:{AppSettings.Default.WaiterWebServerPort}/EGift/orders/{orderId ?? Order.Id}/{action}";
             var body = new StringContent(value == null ? "{}" : $"{{\"Value\":{Newtonsoft.Json.JsonConvert.SerializeObject(value)}}}", Encoding.UTF8, "application/json");
             var response = Http.PostAsync(url, body).Result;
             return (response.StatusCode, response.Content.ReadAsStringAsync().Result);
@@ -92,7 +92,7 @@ namespace EGift.Tests
             }
         }
 
-        private static int FreePort()
+        public static int FreePort()
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
