@@ -7,6 +7,7 @@ using Get.Front.Plugins.EGift.Properties;
 using service::EgiftService;
 using System;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
@@ -65,6 +66,11 @@ namespace EGift.Tests
             var response = Http.PostAsync(url, body).Result;
             return (response.StatusCode, response.Content.ReadAsStringAsync().Result);
         }
+
+        /// <summary>
+        /// The current order's payments as "type sum", sorted.
+        /// </summary>
+        public string[] Payments() => Order.PaymentList.Select(p => $"{p.Type.Name} {p.Sum:0.##}").OrderBy(p => p).ToArray();
 
         public Certificate Lookup(string code) => new ApiEgift().GetCertificateInfo(code);
 

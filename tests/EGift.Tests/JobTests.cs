@@ -14,9 +14,6 @@ namespace EGift.Tests
     /// </summary>
     public class JobTests
     {
-        private static string[] Payments(FrontSession session) =>
-            session.Order.PaymentList.Select(p => $"{p.Type.Name} {p.Sum:0.##}").OrderBy(p => p).ToArray();
-
         [Fact]
         public void StartAddsButtonsServesTheWaiterAndQuitUndoesAll()
         {
@@ -30,7 +27,7 @@ namespace EGift.Tests
             Assert.Throws<AggregateException>(() => session.Waiter("loyalty"));
             var output = session.Run("new", "add 200 1000", "pay", "payment 2");
             Assert.DoesNotContain("[Диалог]", output);
-            Assert.Equal(new[] { "Сертификат E-Gift 1000" }, Payments(session));
+            Assert.Equal(new[] { "Сертификат E-Gift 1000" }, session.Payments());
         }
 
         [Fact]
@@ -76,7 +73,7 @@ namespace EGift.Tests
             session.Waiter("checkin", "MONEY-1000");
             var output = session.Run("pay", "payment 2");
             Assert.DoesNotContain("[Диалог]", output);
-            Assert.Equal(new[] { "Сертификат E-Gift 520", "Скидка по сертификату E-Gift 130" }, Payments(session));
+            Assert.Equal(new[] { "Сертификат E-Gift 520", "Скидка по сертификату E-Gift 130" }, session.Payments());
         }
 
         [Fact]
@@ -86,7 +83,7 @@ namespace EGift.Tests
             session.Run("new", "add 101", "add 102");
             session.Waiter("checkin", "MONEY-1000");
             Assert.Contains("[Диалог] Введите сумму для списания бонусов", session.Run("pay", "payment 2", "300"));
-            Assert.Equal(new[] { "Сертификат E-Gift 240", "Скидка по сертификату E-Gift 60" }, Payments(session));
+            Assert.Equal(new[] { "Сертификат E-Gift 240", "Скидка по сертификату E-Gift 60" }, session.Payments());
         }
 
         [Fact]
@@ -96,7 +93,7 @@ namespace EGift.Tests
             session.Run("new", "add 101");
             session.Waiter("checkin", "MONEY-1000");
             session.Run("pay", "press 3");
-            Assert.Equal(new[] { "Сертификат E-Gift 200", "Скидка по сертификату E-Gift 50" }, Payments(session));
+            Assert.Equal(new[] { "Сертификат E-Gift 200", "Скидка по сертификату E-Gift 50" }, session.Payments());
         }
 
         [Fact]

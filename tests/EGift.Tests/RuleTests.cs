@@ -22,9 +22,6 @@ namespace EGift.Tests
             CertificateInfo = new CertificateInfoResponse { Status = 4, Type = CertificateType.Money, Denomination = denomination, PaymentAmount = paymentAmount, Balance = balance }
         };
 
-        private static string[] Payments(FrontSession session) =>
-            session.Order.PaymentList.Select(p => $"{p.Type.Name} {p.Sum:0.##}").OrderBy(p => p).ToArray();
-
         private static void Pay(FrontSession session, Certificate certificate) =>
             new EgiftPaymentProcessor().AddOrUpdatePayment(session.Order, session.Front, certificate, session.Front.GetDefaultCredentials(), session.Front);
 
@@ -34,14 +31,14 @@ namespace EGift.Tests
             using var session = new FrontSession();
             session.Run("new", "add 101", "payment 1 100", "payment 2 50");
             Pay(session, Money(999, 777, 1000));
-            Assert.Equal(new[] { "Наличные 100", "Сертификат E-Gift 194.44", "Скидка по сертификату E-Gift 55.56" }, Payments(session));
+            Assert.Equal(new[] { "Наличные 100", "Сертификат E-Gift 194.44", "Скидка по сертификату E-Gift 55.56" }, session.Payments());
 
             Pay(session, Money(1000, 1000, 1000));
-            Assert.Equal(new[] { "Наличные 100", "Сертификат E-Gift 250" }, Payments(session));
+            Assert.Equal(new[] { "Наличные 100", "Сертификат E-Gift 250" }, session.Payments());
             Pay(session, Money(1000, 0, 1000));
-            Assert.Equal(new[] { "Наличные 100", "Скидка по сертификату E-Gift 250" }, Payments(session));
+            Assert.Equal(new[] { "Наличные 100", "Скидка по сертификату E-Gift 250" }, session.Payments());
             Pay(session, Money(0, 0, 1000));
-            Assert.Equal(new[] { "Наличные 100", "Скидка по сертификату E-Gift 250" }, Payments(session));
+            Assert.Equal(new[] { "Наличные 100", "Скидка по сертификату E-Gift 250" }, session.Payments());
         }
 
         [Fact]
@@ -50,7 +47,7 @@ namespace EGift.Tests
             using var session = new FrontSession();
             session.Run("new", "add 102");
             Pay(session, Money(1000, 1000, 300));
-            Assert.Equal(new[] { "Сертификат E-Gift 300" }, Payments(session));
+            Assert.Equal(new[] { "Сертификат E-Gift 300" }, session.Payments());
         }
 
         [Fact]
