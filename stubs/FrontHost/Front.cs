@@ -87,7 +87,15 @@ namespace FrontHost
 
         private Order Find(IOrder order)
         {
-            return Orders.Single(o => o.Id == order.Id);
+            return (Order)GetOrderById(order.Id);
+        }
+
+        private OrderItem AddItem(Order order, Product product, decimal amount, decimal price)
+        {
+            var item = new OrderItem(order, product, amount, price);
+            order.ItemList.Add(item);
+            Changed(order);
+            return item;
         }
 
         private static void Check(ICredentials credentials)
@@ -181,7 +189,6 @@ namespace FrontHost
         {
             var frontButton = (Button)button;
             frontButton.Caption = string.IsNullOrEmpty(caption) ? frontButton.Caption : caption;
-            frontButton.IsChecked = isChecked;
             frontButton.IsEnabled = isEnabled;
         }
 
@@ -238,11 +245,7 @@ namespace FrontHost
             Check(credentials);
             lock (_sync)
             {
-                var frontOrder = Find(order);
-                var item = new OrderItem(frontOrder, (Product)product, amount, ((Product)product).Price ?? 0);
-                frontOrder.ItemList.Add(item);
-                Changed(order);
-                return item;
+                return AddItem(Find(order), (Product)product, amount, ((Product)product).Price ?? 0);
             }
         }
 
@@ -304,7 +307,7 @@ namespace FrontHost
         public (IPaymentScreenButton Button, IDisposable Subscription) AddButtonToPaymentScreen(string caption, bool isChecked, bool isEnabled,
             Action<(IOrder Order, IOperationService OperationService, IViewManager ViewManager)> callback, byte[] icon)
         {
-            var button = new Button { Screen = "Экран оплаты", Caption = caption, IsChecked = isChecked, IsEnabled = isEnabled, Press = order => callback((order, this, this)) };
+            var button = new Button { Screen = "Экран оплаты", Caption = caption, IsEnabled = isEnabled, Press = order => callback((order, this, this)) };
             return (button, AddButton(button));
         }
 

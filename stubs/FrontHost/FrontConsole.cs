@@ -63,8 +63,7 @@ namespace FrontHost
                     break;
                 case "add":
                     var product = Data.Products.First(p => p.Number == words[1] || string.Equals(p.Name, words[1], StringComparison.OrdinalIgnoreCase));
-                    order.ItemList.Add(new OrderItem(order, product, 1, words.Length > 2 ? Number(words[2]) : product.Price ?? 0));
-                    Changed(order);
+                    AddItem(order, product, 1, words.Length > 2 ? Number(words[2]) : product.Price ?? 0);
                     break;
                 case "price":
                     order.ItemList[int.Parse(words[1]) - 1].Price = Number(words[2]);
@@ -85,7 +84,7 @@ namespace FrontHost
                     break;
                 case "pay":
                     NavigatingToPaymentScreen?.Invoke((order, null, this, this, null));
-                    SetScreen(new PaymentScreen { Order = order });
+                    SetScreen(new PaymentScreen());
                     Data.PaymentTypes.Select((t, i) => $"{i + 1}. {t.Name}").ToList().ForEach(Out.WriteLine);
                     break;
                 case "payment":

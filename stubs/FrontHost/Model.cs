@@ -139,14 +139,12 @@ namespace FrontHost
 
     public class PaymentScreen : IScreen
     {
-        public IOrder Order { get; set; }
     }
 
     public class Button : IPaymentScreenButton
     {
         public string Screen { get; set; }
         public string Caption { get; set; }
-        public bool IsChecked { get; set; }
         public bool IsEnabled { get; set; } = true;
         public Action<Order> Press { get; set; }
     }
