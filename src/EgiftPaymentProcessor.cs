@@ -114,9 +114,8 @@ namespace Get.Front.Plugins.EGift
                 // Payments are applied only for a cached Money-type certificate. Any other case,
                 // or any exception, removes all payments from the order.
                 bool status = EgiftPlugin.EntitiesCache.TryGetById(order.Id, out Certificate checkin);
-                // The session credentials are taken from a fixed PIN, not from the cashier, so
-                // SubmitChanges runs as that user.
-                var credentials = PluginContext.Operations.AuthenticateByPin("<PIN>");
+                // SubmitChanges runs as the signed-in cashier.
+                var credentials = operationService.GetDefaultCredentials();
 
                 if (status && checkin.CertificateInfo.Type == CertificateType.Money)
                 {
@@ -276,9 +275,8 @@ namespace Get.Front.Plugins.EGift
 
                 if (limit > order.ResultSum)
                 {
-                    // Convert.ToInt32 rounds half to even, so for a fractional total this limit
-                    // can be up to 0.5 above or below ResultSum. Example: 499.60 becomes 500.
-                    limit = Convert.ToInt32(order.ResultSum);
+                    // Truncated, so the limit never exceeds ResultSum. Example: 499.60 becomes 499.
+                    limit = (int)order.ResultSum;
                 }
 
                 return limit;

@@ -99,7 +99,7 @@ namespace Get.Front.Plugins.EGift
         {
             try
             {
-                var admin = PluginContext.Operations.AuthenticateByPin("<ADMIN_PIN>");
+                var credentials = operationService.GetDefaultCredentials();
                 order = operationService.GetOrderById(order.Id);
                 // The list is copied first so that deleting payments does not change the sequence
                 // being iterated.
@@ -110,7 +110,7 @@ namespace Get.Front.Plugins.EGift
                     // The order is reloaded before each deletion because every deletion changes
                     // its version.
                     order = operationService.GetOrderById(order.Id);
-                    operationService.DeletePaymentItem(payment, order, admin);
+                    operationService.DeletePaymentItem(payment, order, credentials);
                 }
                 return true;
             }
@@ -270,7 +270,7 @@ namespace Get.Front.Plugins.EGift
                         if (item.Status == OrderItemStatus.Added)
                         {
                             order = os.GetOrderById(order.Id); // Reload to avoid EntityModifiedException
-                            os.DeleteOrderItem(currentOrder, item, credentials);
+                            os.DeleteOrderItem(order, item, credentials);
                             PluginContext.Log.Info($"Deleted item: {item.Product.Name}");
                         }
                         else
@@ -279,7 +279,7 @@ namespace Get.Front.Plugins.EGift
                             os.DeletePrintedOrderItems("Отвязка сертификата",
                                 WriteoffOptions.WithoutWriteoff(
                                     PluginContext.Operations.GetActiveRemovalTypes().First(rt => rt.WriteoffType == WriteoffType.None)),
-                                currentOrder, new[] { item }, credentials);
+                                order, new[] { item }, credentials);
 
                             PluginContext.Log.Info($"Deleted printed item: {item.Product.Name}");
                         }

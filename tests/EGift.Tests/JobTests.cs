@@ -69,6 +69,8 @@ namespace EGift.Tests
         public void PaymentOfAnEgiftTypeSplitsTheCachedMoneyCertificate()
         {
             using var session = new FrontSession();
+            // Only the signed-in cashier: no user answers a PIN that the code names.
+            session.Front.Data.Users.RemoveAll(u => u.Pin.StartsWith("<"));
             session.Run("new", "add 101", "add 102");
             session.Waiter("checkin", "MONEY-1000");
             var output = session.Run("pay", "payment 2");
