@@ -27,24 +27,24 @@ namespace Get.Front.Plugins.EGift.WaiterApi
             var operationService = PluginContext.Operations;
             var response = new CheckinResponse();
 
-            var order = operationService.GetOrderById(id);
-
             if (name != "checkin")
             {
                 throw new HttpResponseException(HttpStatusCode.NotFound);
             }
 
-            Resto.Front.Api.PluginContext.Log.Info(
-                $@"Checkin from iikoWaiter request {_webServerEndPoint}/orders/{id}/checkin , order # {order.Number}"
-            );            
-
             try
             {
-                if (EgiftPlugin.EntitiesCache.TryGetById(id, out Certificate cachedCert) && cachedCert.Number == request.Value)
-                    return new CheckinResponse() { WaiterMessage = $"Сертификат с данным номером {request.Value} уже добавлен к заказу!" };
+                var order = operationService.GetOrderById(id);
+
+                Resto.Front.Api.PluginContext.Log.Info(
+                    $@"Checkin from iikoWaiter request {_webServerEndPoint}/orders/{id}/checkin , order # {order.Number}"
+                );            
 
                 var egifts = new ApiEgift();                
                 var requestValue = request.Value.Contains("type") ? JsonConvert.DeserializeObject<RequestCertificate>(request.Value).Content : request.Value;                                
+                if (EgiftPlugin.EntitiesCache.TryGetById(id, out Certificate cachedCert) && cachedCert.Number == requestValue)
+                    return new CheckinResponse() { WaiterMessage = $"Сертификат с данным номером {request.Value} уже добавлен к заказу!" };
+
                 var certificate = egifts.GetCertificateInfo(requestValue);                
                 switch  (certificate.CertificateInfo.Status)
                 {

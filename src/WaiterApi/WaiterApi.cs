@@ -44,9 +44,13 @@ namespace Get.Front.Plugins.EGift.WaiterApi
                 // with a notice instead of querying the service again.
                 var hasCertificateInfo = EgiftPlugin.EntitiesCache.TryGetById(order.Id, out Certificate certificateInfoResponse);
 
-                // This compares the raw request value, so a QR JSON payload never matches a cached
-                // plain number.
-                if (hasCertificateInfo && certificateInfoResponse.Number == checkinRequest.Value)
+                // A value containing "type" is treated as a QR JSON payload and the number is
+                // taken from its "content"; otherwise the whole value is the number. The cached
+                // certificate is compared by that number.
+                var number = checkinRequest?.Value != null && checkinRequest.Value.Contains("type")
+                    ? JsonConvert.DeserializeObject<RequestCertificate>(checkinRequest.Value).Content
+                    : checkinRequest?.Value;
+                if (hasCertificateInfo && certificateInfoResponse.Number == number)
                 {
                     var message = $"Сертификат с данным номером {checkinRequest.Value} уже добавлен к заказу!";
 
@@ -54,7 +58,7 @@ namespace Get.Front.Plugins.EGift.WaiterApi
                     {
                         StatusCode = HttpStatusCode.OK,
                         ContentType = "application/json",
-                        Contents = StreamConvertHelper.GetStringContents(message)
+                        Contents = StreamConvertHelper.GetStringContents(new { waiterMessage = message })
                     };
                 }
 
@@ -62,11 +66,6 @@ namespace Get.Front.Plugins.EGift.WaiterApi
 
                 if (checkinRequest != null && checkinRequest.Value != null)
                 {
-                    // A value containing "type" is treated as a QR JSON payload and the number is
-                    // taken from its "content"; otherwise the whole value is the number.
-                    var number = checkinRequest.Value.Contains("type")
-                        ? JsonConvert.DeserializeObject<RequestCertificate>(checkinRequest.Value).Content
-                        : checkinRequest.Value;
                     var certificate = apiEgift.GetCertificateInfo(number);
 
                     // Status codes from the service: 1 not found, 2 already redeemed, 3 expired, 4
@@ -83,15 +82,19 @@ namespace Get.Front.Plugins.EGift.WaiterApi
                         {
                             var helper = new Helper();
 
-                            // The notification is shown only when the helper reports the
-                            // certificate was applied; the success response below is returned
-                            // either way.
+                            // The success response below is returned only when the helper
+                            // reports the certificate was applied; the helper shows the cashier why
+                            // it was not.
                             if (helper.ApplyCertificateToOrder(order, Resto.Front.Api.PluginContext.Operations,
                                     certificate))
                             {
                                 Resto.Front.Api.PluginContext.Operations.AddNotificationMessage(
                                     $"Сертификат {checkinRequest.Value} успешно добавлен к заказу {order.Number}, баланс сертификата: {certificate.CertificateInfo.Balance}!",
                                     "E-gift");
+                            }
+                            else
+                            {
+                                throw new WaiterApiException($"Не удалось применить сертификат {checkinRequest.Value} к заказу {order.Number}!");
                             }
 
                             break;
@@ -101,9 +104,11 @@ namespace Get.Front.Plugins.EGift.WaiterApi
                                 "Не удалось добавить сертификат к заказу, сертификат не найден. Проверьте корректность введенных данных.");
                     }
                 }
+                else
+                {
+                    throw new WaiterApiException("Не удалось добавить сертификат к заказу, сертификат не найден. Проверьте корректность введенных данных.");
+                }
 
-                // A request with a null value skips the lookup entirely and still reaches this
-                // success response.
                 var messageSuccess = "Сертификат успешно добавлен";
                 var responseSuccess = new
                 {

@@ -49,6 +49,12 @@ namespace EGift.Tests
             Assert.Equal(new[] { "Капучино", "Десерт (подарок)", "Кофе (подарок)" }, session.Order.ItemList.Select(i => i.Product.Name));
             Assert.Equal(550, session.Order.DiscountList.Single().DiscountSum);
             Assert.Equal(250, session.Order.ResultSum);
+
+            // A certificate the order refuses (its gift discount is taken) is not reported as added.
+            var refused = session.Waiter("checkin", "SERVICE-1");
+            Assert.Equal(HttpStatusCode.BadRequest, refused.Status);
+            Assert.Contains("Не удалось применить сертификат SERVICE-1", refused.Body);
+            Assert.Equal(3, session.Order.ItemList.Count);
         }
 
         [Theory]

@@ -182,6 +182,7 @@ namespace EGift.Tests
             Assert.Equal(HttpStatusCode.OK, session.Waiter("checkin", "{\"type\":\"qr\",\"content\":\"MONEY-1000\"}").Status);
             EgiftPlugin.EntitiesCache.TryGetById(session.Order.Id, out var cached);
             Assert.Equal("MONEY-1000", cached.Number);
+            Assert.Contains("уже добавлен к заказу", session.Waiter("checkin", "{\"type\":\"qr\",\"content\":\"MONEY-1000\"}").Body);
 
             var unknown = session.Waiter("checkin", "MONEY-1000", Guid.NewGuid());
             Assert.Equal(HttpStatusCode.BadRequest, unknown.Status);
