@@ -154,7 +154,17 @@ namespace Get.Front.Plugins.EGift
                 {
                     if (certificateCache.TryGetById(orderId, out CertificateOfflineRequest certificateOfflineRequest))
                     {
-                        (bool IsSuccessful, string Message) result = TrySendCertificateToService(certificateOfflineRequest);
+                        (bool IsSuccessful, string Message) result;
+                        try
+                        {
+                            result = TrySendCertificateToService(certificateOfflineRequest);
+                        }
+                        catch (OperationCanceledException ex)
+                        {
+                            // A status-2 refusal fails this entry only: it stays for the cashier to
+                            // correct, and the rest are still sent.
+                            result = (false, ex.Message);
+                        }
                         var isSuccessful = result.IsSuccessful;
                         var message = result.Message;
 
@@ -290,7 +300,7 @@ namespace Get.Front.Plugins.EGift
         public void ShowCardInputDialog(IOrder order, IOperationService os, IViewManager viewManager, decimal priceItem = 0, bool isOfflineCertificate = false)
         {
             // Shown before the try block, so an exception from the dialog itself reaches the
-            // caller. Errors after input are only logged.
+            // caller. Errors after input are shown to the cashier and logged.
             var inputResult = viewManager.ShowExtendedKeyboardDialog("E-Gift отсканируйте карту или введите ее вручную", "", true, int.MaxValue, false, false, true, true, null, null);
 
             try
@@ -309,6 +319,7 @@ namespace Get.Front.Plugins.EGift
             }
             catch (Exception ex)
             {
+                PluginContext.Operations.AddErrorMessage("Возникла ошибка при обработке сертификата. Подробности смотри в логе плагина", "E-Gift");
                 PluginContext.Log.Error("Error processing input dialog", ex);
             }
         }

@@ -162,14 +162,16 @@ namespace EGift.Tests
         public void PluginsMenuSendsTheWaitingRegistrations()
         {
             using var session = new FrontSession();
+            var refused = Guid.NewGuid();
+            EgiftPlugin.PurchasedCertificates.AddOrUpdate(refused, new CertificateOfflineRequest { PromoCode = "", Amount = 500 });
             session.ServiceDown();
             var output = session.Run("new", "add 200 700", "GIFT-8", "pay", "payment 1", "close");
             Assert.Contains("Нет связи с сервисом. Сертификат не зарегистрирован.", output);
-            Assert.Single(EgiftPlugin.PurchasedCertificates.Keys);
+            Assert.Equal(2, EgiftPlugin.PurchasedCertificates.Keys.Count);
 
             session.ServiceUp();
-            session.Run("press 2");
-            Assert.Empty(EgiftPlugin.PurchasedCertificates.Keys);
+            Assert.Contains("[Ошибка E-Gift] Введённые данные сертификата не соответствуют требованиям", session.Run("press 2"));
+            Assert.Equal(new[] { refused }, EgiftPlugin.PurchasedCertificates.Keys);
             Assert.Equal(700, session.Lookup("GIFT-8").CertificateInfo.Balance);
         }
 
