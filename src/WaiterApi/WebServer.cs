@@ -69,7 +69,7 @@ namespace Get.Front.Plugins.EGift.WaiterApi
 
         private static string SendCommand(string command)
         {
-            var process = new Process
+            using var process = new Process
             {
                 StartInfo =
                 {
