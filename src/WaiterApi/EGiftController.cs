@@ -43,7 +43,7 @@ namespace Get.Front.Plugins.EGift.WaiterApi
                 var egifts = new ApiEgift();                
                 var requestValue = request.Value.Contains("type") ? JsonConvert.DeserializeObject<RequestCertificate>(request.Value).Content : request.Value;                                
                 if (EgiftPlugin.EntitiesCache.TryGetById(id, out Certificate cachedCert) && cachedCert.Number == requestValue)
-                    return new CheckinResponse() { WaiterMessage = $"Сертификат с данным номером {request.Value} уже добавлен к заказу!" };
+                    return new CheckinResponse() { WaiterMessage = $"Сертификат с данным номером {requestValue} уже добавлен к заказу!" };
 
                 var certificate = egifts.GetCertificateInfo(requestValue);                
                 switch  (certificate.CertificateInfo.Status)

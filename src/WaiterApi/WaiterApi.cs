@@ -52,7 +52,7 @@ namespace Get.Front.Plugins.EGift.WaiterApi
                     : checkinRequest?.Value;
                 if (hasCertificateInfo && certificateInfoResponse.Number == number)
                 {
-                    var message = $"Сертификат с данным номером {checkinRequest.Value} уже добавлен к заказу!";
+                    var message = $"Сертификат с данным номером {number} уже добавлен к заказу!";
 
                     return new Response
                     {
