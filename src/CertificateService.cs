@@ -84,11 +84,11 @@ namespace Get.Front.Plugins.EGift
                         // Saved before sending so the request survives a failure or a thrown
                         // status-2 rejection.
                         EgiftPlugin.PurchasedCertificates.AddOrUpdate(order.Id, certificateRequest);
-                        var isSent = TrySendCertificateToService(certificateRequest);
-                        if (isSent.IsSuccessful)
+                        var sendResult = TrySendCertificateToService(certificateRequest);
+                        if (sendResult.IsSuccessful)
                         {
                             EgiftPlugin.PurchasedCertificates.Delete(order.Id);
-                            PluginContext.Operations.AddNotificationMessage(isSent.Message, "E-Gift");
+                            PluginContext.Operations.AddNotificationMessage(sendResult.Message, "E-Gift");
                             PluginContext.Log.Info($"Certificate {certificateRequest.PromoCode} for order {order.Number}[{order.Id}] has been sent successfully.");
 
                             // One success is taken as a sign the service is reachable, so the rest
@@ -97,7 +97,7 @@ namespace Get.Front.Plugins.EGift
                         }
                         else
                         {
-                            PluginContext.Operations.AddErrorMessage(isSent.Message, "E-Gift");
+                            PluginContext.Operations.AddErrorMessage(sendResult.Message, "E-Gift");
                             PluginContext.Log.Info($"Error sending certificate {certificateRequest.PromoCode} for order {order.Number}[{order.Id}]");
                         }
                     }
@@ -286,14 +286,14 @@ namespace Get.Front.Plugins.EGift
 
             // A recognised QR contributes its Content as the code. Any other input is used as
             // typed or scanned.
-            QR response = helper.CheckQR(input);
-            if (response == null)
+            QR qr = helper.CheckQR(input);
+            if (qr == null)
             {
                 helper.ProcessCertificateCode(order, os, input, priceItem, isOfflineCertificate);
             }
             else
             {
-                helper.ProcessCertificateCode(order, os, response.Content, priceItem, isOfflineCertificate);
+                helper.ProcessCertificateCode(order, os, qr.Content, priceItem, isOfflineCertificate);
             }
         }
 

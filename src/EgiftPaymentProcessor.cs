@@ -68,29 +68,29 @@ namespace Get.Front.Plugins.EGift
                     // track sentinels. Characters inside the track are kept.
                     string pattern = @"^\W+|\W+$";
                     PluginContext.Log.Info($"CardSlide card {cardInputString}");
-                    string withoutCyrillic = Regex.Replace(cardInputString, pattern, string.Empty);
-                    PluginContext.Log.Info($"CardSlide Regex.Replace {withoutCyrillic}");
-                    var qr1 = helper.CheckQR(withoutCyrillic);
-                    if (qr1 == null)
+                    string trimmedCardTrack = Regex.Replace(cardInputString, pattern, string.Empty);
+                    PluginContext.Log.Info($"CardSlide Regex.Replace {trimmedCardTrack}");
+                    var cardQr = helper.CheckQR(trimmedCardTrack);
+                    if (cardQr == null)
                     {
-                        helper.ProcessCertificateCode(order, PluginContext.Operations, withoutCyrillic, 0, false, "CollectData");
+                        helper.ProcessCertificateCode(order, PluginContext.Operations, trimmedCardTrack, 0, false, "CollectData");
                     }
                     else
                     {
-                        helper.ProcessCertificateCode(order, PluginContext.Operations, qr1.Content, 0, false, "CollectData");
+                        helper.ProcessCertificateCode(order, PluginContext.Operations, cardQr.Content, 0, false, "CollectData");
                     }
                     break;
                 case BarcodeInputDialogResult bres:
                     string barcodeInputString = bres.Barcode;
                     PluginContext.Log.Info($"Barcode input dialog result received. Input string: {barcodeInputString}");
-                    var qr2 = helper.CheckQR(barcodeInputString);
-                    if (qr2 == null)
+                    var barcodeQr = helper.CheckQR(barcodeInputString);
+                    if (barcodeQr == null)
                     {
                         helper.ProcessCertificateCode(order, PluginContext.Operations, barcodeInputString, 0M, false, "CollectData");
                     }
                     else
                     {
-                        helper.ProcessCertificateCode(order, PluginContext.Operations, qr2.Content, 0M, false, "CollectData");
+                        helper.ProcessCertificateCode(order, PluginContext.Operations, barcodeQr.Content, 0M, false, "CollectData");
                     }
 
                     break;
@@ -113,11 +113,11 @@ namespace Get.Front.Plugins.EGift
             {
                 // Payments are applied only for a cached Money-type certificate. Any other case,
                 // or any exception, removes all payments from the order.
-                bool status = EgiftPlugin.EntitiesCache.TryGetById(order.Id, out Certificate checkin);
+                bool isCached = EgiftPlugin.EntitiesCache.TryGetById(order.Id, out Certificate checkin);
                 // SubmitChanges runs as the signed-in cashier.
                 var credentials = operationService.GetDefaultCredentials();
 
-                if (status && checkin.CertificateInfo.Type == CertificateType.Money)
+                if (isCached && checkin.CertificateInfo.Type == CertificateType.Money)
                 {
                     PluginContext.Log.Info("OnPaymentAdded");
                     AddOrUpdatePayment(order, operationService, checkin, credentials, viewManager, paymentItem);
@@ -198,8 +198,8 @@ namespace Get.Front.Plugins.EGift
                         // Reload the order before each AddPaymentItem so the call sees the latest
                         // state of the order.
                         order = PluginContext.Operations.GetOrderById(order.Id);
-                        var stubNew = editSession.AddPaymentItem(discountPart, null, EgiftPlugin.CertificateDiscountPaymentType, order);
-                        editSession.ChangePaymentItemSum(discountPart, discountPart, discountPart, stubNew, order);
+                        var discountPaymentStub = editSession.AddPaymentItem(discountPart, null, EgiftPlugin.CertificateDiscountPaymentType, order);
+                        editSession.ChangePaymentItemSum(discountPart, discountPart, discountPart, discountPaymentStub, order);
 
                         PluginContext.Log.Info($"Added payment item with sum {discountPart} and type {EgiftPlugin.CertificateDiscountPaymentType.Name}[{EgiftPlugin.CertificateDiscountPaymentType.Id}]");
                     }
@@ -207,8 +207,8 @@ namespace Get.Front.Plugins.EGift
                     if (realMoneyPart > 0)
                     {
                         order = PluginContext.Operations.GetOrderById(order.Id);
-                        var stubNewReal = editSession.AddPaymentItem(realMoneyPart, null, EgiftPlugin.ExternalCertificatePaymentType, order);
-                        editSession.ChangePaymentItemSum(realMoneyPart, realMoneyPart, realMoneyPart, stubNewReal, order);
+                        var realMoneyPaymentStub = editSession.AddPaymentItem(realMoneyPart, null, EgiftPlugin.ExternalCertificatePaymentType, order);
+                        editSession.ChangePaymentItemSum(realMoneyPart, realMoneyPart, realMoneyPart, realMoneyPaymentStub, order);
 
                         PluginContext.Log.Info($"Added payment item with sum {realMoneyPart} and type {EgiftPlugin.ExternalCertificatePaymentType.Name}[{EgiftPlugin.ExternalCertificatePaymentType.Id}]");
                     }

@@ -29,9 +29,9 @@ namespace Get.Front.Plugins.EGift
                 PluginContext.Log.Info($"Start ProcessCertificateCode for order {order.Id} with card {card}. Source {source}");
                 if (!isOfflineCertificate)
                 {
-                    var ApiEgift = new ApiEgift();
+                    var apiEgift = new ApiEgift();
 
-                    var certificate = ApiEgift.GetCertificateInfo(card);
+                    var certificate = apiEgift.GetCertificateInfo(card);
                     // A null CertificateInfo means the lookup failed. Nothing is shown and false
                     // is returned.
                     if (certificate.CertificateInfo == null)

@@ -16,25 +16,25 @@ namespace Get.Front.Plugins.EGift.WPF
         /// Service and package certificates show a fixed 1 for both balance and denomination, since
         /// their value is counted in units rather than money.
         /// </summary>
-        public CertificateWpf(Models.Certificate certificateResponse, Guid orderId)
+        public CertificateWpf(Models.Certificate certificate, Guid orderId)
         {
             InitializeComponent();
 
-            if (certificateResponse.CertificateInfo.Type == CertificateType.Service ||
-                certificateResponse.CertificateInfo.Type == CertificateType.SubscriptionPackage)
+            if (certificate.CertificateInfo.Type == CertificateType.Service ||
+                certificate.CertificateInfo.Type == CertificateType.SubscriptionPackage)
             {
                 Balance.Content = 1;
                 Denomination.Content = 1;
             }
             else
             {
-                Balance.Content = certificateResponse.CertificateInfo.Balance;
-                Denomination.Content = certificateResponse.CertificateInfo.Denomination;
+                Balance.Content = certificate.CertificateInfo.Balance;
+                Denomination.Content = certificate.CertificateInfo.Denomination;
             }
 
             // A null CertificateInfo falls back to status 4 for the label lookup, but the lines
             // before and after still dereference it, so this constructor needs it non-null.
-            var hasStatus = EgiftPlugin.Status.TryGetValue(certificateResponse.CertificateInfo?.Status ?? 4,
+            var hasStatus = EgiftPlugin.Status.TryGetValue(certificate.CertificateInfo?.Status ?? 4,
                 out string status);
 
             if (hasStatus)
@@ -46,13 +46,13 @@ namespace Get.Front.Plugins.EGift.WPF
                 Status.Content = "Неизвестный статус";
             }
 
-            Date.Content = certificateResponse.CertificateInfo.ValidityDate;
-            Type.Content = certificateResponse.CertificateInfo.Type.GetEnumMemberValue();
-            Description.Text = certificateResponse.CertificateInfo.Description;
+            Date.Content = certificate.CertificateInfo.ValidityDate;
+            Type.Content = certificate.CertificateInfo.Type.GetEnumMemberValue();
+            Description.Text = certificate.CertificateInfo.Description;
             _orderId = orderId;
 
             // Only status 4 keeps the OK button; every other status leaves just the detach button.
-            if (certificateResponse.CertificateInfo.Status != 4)
+            if (certificate.CertificateInfo.Status != 4)
             {
                 Ok.Visibility = Visibility.Hidden;
             }

@@ -40,12 +40,12 @@ namespace Get.Front.Plugins.EGift.WaiterApi
                     $@"Checkin from iikoWaiter request {_webServerEndPoint}/orders/{id}/checkin , order # {order.Number}"
                 );            
 
-                var egifts = new ApiEgift();                
+                var apiEgift = new ApiEgift();                
                 var requestValue = request.Value.Contains("type") ? JsonConvert.DeserializeObject<RequestCertificate>(request.Value).Content : request.Value;                                
                 if (EgiftPlugin.EntitiesCache.TryGetById(id, out Certificate cachedCert) && cachedCert.Number == requestValue)
                     return new CheckinResponse() { WaiterMessage = $"Сертификат с данным номером {requestValue} уже добавлен к заказу!" };
 
-                var certificate = egifts.GetCertificateInfo(requestValue);                
+                var certificate = apiEgift.GetCertificateInfo(requestValue);                
                 switch  (certificate.CertificateInfo.Status)
                 {
                     case (int)CardStatus.NotFound:

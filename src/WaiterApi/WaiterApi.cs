@@ -42,7 +42,7 @@ namespace Get.Front.Plugins.EGift.WaiterApi
 
                 // A repeat check-in of the certificate already cached for this order returns OK
                 // with a notice instead of querying the service again.
-                var hasCertificateInfo = EgiftPlugin.EntitiesCache.TryGetById(order.Id, out Certificate certificateInfoResponse);
+                var hasCachedCertificate = EgiftPlugin.EntitiesCache.TryGetById(order.Id, out Certificate cachedCertificate);
 
                 // A value containing "type" is treated as a QR JSON payload and the number is
                 // taken from its "content"; otherwise the whole value is the number. The cached
@@ -50,7 +50,7 @@ namespace Get.Front.Plugins.EGift.WaiterApi
                 var number = checkinRequest?.Value != null && checkinRequest.Value.Contains("type")
                     ? JsonConvert.DeserializeObject<RequestCertificate>(checkinRequest.Value).Content
                     : checkinRequest?.Value;
-                if (hasCertificateInfo && certificateInfoResponse.Number == number)
+                if (hasCachedCertificate && cachedCertificate.Number == number)
                 {
                     var message = $"Сертификат с данным номером {number} уже добавлен к заказу!";
 
