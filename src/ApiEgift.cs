@@ -26,8 +26,7 @@ namespace Get.Front.Plugins.EGift
             ServicePointManager.Expect100Continue = true;
             ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
 
-            var httpClientHandler = new HttpClientHandler();
-            _httpClient = new HttpClient(httpClientHandler);
+            _httpClient = new HttpClient(new HttpClientHandler());
         }
 
         public Certificate GetCertificateInfo(string promoCode)

@@ -52,7 +52,7 @@ namespace Get.Front.Plugins.EGift
             {
                 // Re-reads the order so that the item sums reflect the current state, not the
                 // snapshot in the tuple.
-                var order = PluginContext.Operations.GetOrderById(tuple.Item1.Id);
+                var order = PluginContext.Operations.GetOrderById(tuple.Order.Id);
                 var certificateItem = order.Items.OfType<IOrderProductItem>().FirstOrDefault(i => i.Product.Id == Properties.AppSettings.Default.CertificatePurchaseTriggerProductId);
                 if (certificateItem == null)
                 {
@@ -105,12 +105,12 @@ namespace Get.Front.Plugins.EGift
             }
             catch (OperationCanceledException)
             {
-                PluginContext.Log.Error($"Error sending certificate for order {tuple.Item1.Number}[{tuple.Item1.Id}]. The certificate will not be written to the cache.");
+                PluginContext.Log.Error($"Error sending certificate for order {tuple.Order.Number}[{tuple.Order.Id}]. The certificate will not be written to the cache.");
                 throw;
             }
             catch (Exception ex)
             {
-                PluginContext.Log.Info($"Error sending certificate for order {tuple.Item1.Number}[{tuple.Item1.Id}]. The certificate will not be written to the cache." + ex.ToString());
+                PluginContext.Log.Info($"Error sending certificate for order {tuple.Order.Number}[{tuple.Order.Id}]. The certificate will not be written to the cache." + ex.ToString());
                 throw;
             }
         }
@@ -125,10 +125,10 @@ namespace Get.Front.Plugins.EGift
         {
             // Only warns. Blocking zero-value certificates happens in
             // ValidateCertificateBeforePayment.
-            var certificateItem = tuple.Item1.Items.OfType<IOrderProductItem>().FirstOrDefault(i => i.Product.Id == Properties.AppSettings.Default.CertificatePurchaseTriggerProductId);
+            var certificateItem = tuple.Order.Items.OfType<IOrderProductItem>().FirstOrDefault(i => i.Product.Id == Properties.AppSettings.Default.CertificatePurchaseTriggerProductId);
             if (certificateItem != null && certificateItem.ResultSum == 0)
             {
-                tuple.Item4.ShowClosePopup("E-Gift", $"Стоимость сертификата не может быть 0. Пожалуйста, измените стоимость сертификата или удалите скидку.", null);
+                tuple.ViewManager.ShowClosePopup("E-Gift", $"Стоимость сертификата не может быть 0. Пожалуйста, измените стоимость сертификата или удалите скидку.", null);
             }
         }
 
@@ -165,18 +165,15 @@ namespace Get.Front.Plugins.EGift
                             // correct, and the rest are still sent.
                             result = (false, ex.Message);
                         }
-                        var isSuccessful = result.IsSuccessful;
-                        var message = result.Message;
-
-                        if (isSuccessful)
+                        if (result.IsSuccessful)
                         {
                             certificateCache.Delete(orderId);
                             PluginContext.Log.Info($"Successfully sent certificate {certificateOfflineRequest.PromoCode}. Order [{orderId}]");
                         }
                         else
                         {
-                            PluginContext.Operations.AddErrorMessage(message, "E-Gift");
-                            PluginContext.Log.Info($"Error sending certificate {certificateOfflineRequest.PromoCode}. {message}. Order [{orderId}]");
+                            PluginContext.Operations.AddErrorMessage(result.Message, "E-Gift");
+                            PluginContext.Log.Info($"Error sending certificate {certificateOfflineRequest.PromoCode}. {result.Message}. Order [{orderId}]");
                         }
                     }
                 }

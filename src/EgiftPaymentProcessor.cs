@@ -177,15 +177,13 @@ namespace Get.Front.Plugins.EGift
                     var editSession = PluginContext.Operations.CreateEditSession();
                     // Вычесляем сумму оплаты сертификатом
                     var nominal = checkin.CertificateInfo.Denomination;
-                    var balance = checkin.CertificateInfo.Balance;
                     var paymentAmount = checkin.CertificateInfo.PaymentAmount;
-                    var operatingExpenses = checkin.CertificateInfo.OperatingExpenses;
 
                     // Split the applied amount in the ratio PaymentAmount : Denomination, rounded
                     // to two decimals. Example: limit 300, nominal 1000, paymentAmount 800 gives
                     // realMoneyPart 240.00 and discountPart 60.00. Because discountPart is limit
                     // minus the rounded value, the two parts always add up to exactly limit.
-                    var realMoneyPart = Math.Round(limit * (decimal)paymentAmount / (decimal)nominal, 2, MidpointRounding.AwayFromZero);
+                    var realMoneyPart = Math.Round(limit * (decimal)paymentAmount / nominal, 2, MidpointRounding.AwayFromZero);
                     var discountPart = limit - realMoneyPart;
 
                     PluginContext.Log.Info($"Calculated real money part: {realMoneyPart} and discount part: {discountPart} for amount to apply: {limit}");

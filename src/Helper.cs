@@ -177,7 +177,7 @@ namespace Get.Front.Plugins.EGift
                     case CertificateType.Money:
                         // Money certificates add nothing to the order. They only refresh the
                         // payment-screen button used to pay with them.
-                        PluginContext.Operations.UpdatePaymentScreenButtonState(EgiftPlugin.ButtonSubscription.Item1, "", false, true, EgiftPlugin.IconForPayScreen);
+                        PluginContext.Operations.UpdatePaymentScreenButtonState(EgiftPlugin.ButtonSubscription.Button, "", false, true, EgiftPlugin.IconForPayScreen);
                         break;
 
                     case CertificateType.Subscription:
@@ -221,7 +221,7 @@ namespace Get.Front.Plugins.EGift
                 // returns false. The cache entry stays.
                 if (cert.CertificateInfo.Type == CertificateType.Money)
                 {
-                    PluginContext.Operations.UpdatePaymentScreenButtonState(EgiftPlugin.ButtonSubscription.Item1, "", false, true, EgiftPlugin.IconForPayScreen);
+                    PluginContext.Operations.UpdatePaymentScreenButtonState(EgiftPlugin.ButtonSubscription.Button, "", false, true, EgiftPlugin.IconForPayScreen);
                     return false;
                 }
                 else
@@ -469,8 +469,7 @@ namespace Get.Front.Plugins.EGift
             {
 
                 // Invalid or non-JSON input yields null rather than an exception.
-                var o = JsonConvert.DeserializeObject<QR>(qr);
-                return o;
+                return JsonConvert.DeserializeObject<QR>(qr);
             }
             catch (Exception)
             {

@@ -109,17 +109,11 @@ namespace Get.Front.Plugins.EGift.WaiterApi
                     throw new WaiterApiException("Не удалось добавить сертификат к заказу, сертификат не найден. Проверьте корректность введенных данных.");
                 }
 
-                var messageSuccess = "Сертификат успешно добавлен";
-                var responseSuccess = new
-                {
-                    waiterMessage = messageSuccess
-                };
-
                 return new Response
                 {
                     StatusCode = HttpStatusCode.OK,
                     ContentType = "application/json",
-                    Contents = StreamConvertHelper.GetStringContents(responseSuccess)
+                    Contents = StreamConvertHelper.GetStringContents(new { waiterMessage = "Сертификат успешно добавлен" })
                 };
             }
             catch (HttpRequestException ex)
