@@ -113,7 +113,7 @@ namespace Get.Front.Plugins.EGift
             }
 
             EntitiesCache.Delete(order.Id);
-            if (response.Status != 4)
+            if (response.Status != (int)CardStatus.Available)
             {
                 Status.TryGetValue(response.Status, out string status);
                 PluginContext.Operations.AddErrorMessage($"Сертификат {certificate.Number} не списан: {status ?? "Неизвестный статус"}.", "E-Gift");

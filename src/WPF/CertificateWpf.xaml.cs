@@ -34,7 +34,7 @@ namespace Get.Front.Plugins.EGift.WPF
 
             // A null CertificateInfo falls back to status 4 for the label lookup, but the lines
             // before and after still dereference it, so this constructor needs it non-null.
-            var hasStatus = EgiftPlugin.Status.TryGetValue(certificate.CertificateInfo?.Status ?? 4,
+            var hasStatus = EgiftPlugin.Status.TryGetValue(certificate.CertificateInfo?.Status ?? (int)CardStatus.Available,
                 out string status);
 
             if (hasStatus)
@@ -52,7 +52,7 @@ namespace Get.Front.Plugins.EGift.WPF
             _orderId = orderId;
 
             // Only status 4 keeps the OK button; every other status leaves just the detach button.
-            if (certificate.CertificateInfo.Status != 4)
+            if (certificate.CertificateInfo.Status != (int)CardStatus.Available)
             {
                 Ok.Visibility = Visibility.Hidden;
             }

@@ -72,13 +72,13 @@ namespace Get.Front.Plugins.EGift.WaiterApi
                     // usable; anything else is rejected as unknown.
                     switch (certificate.CertificateInfo.Status)
                     {
-                        case 1:
+                        case (int)CardStatus.NotFound:
                             throw new WaiterApiException($"Не удалось найти введенный сертификат по его номеру {checkinRequest.Value}!");
-                        case 2:
+                        case (int)CardStatus.Redeemed:
                             throw new WaiterApiException($"Сертификат с номером {checkinRequest.Value} уже был погашен!");
-                        case 3:
+                        case (int)CardStatus.Expire:
                             throw new WaiterApiException($"Сертификат с номером {checkinRequest.Value} просрочен!");
-                        case 4:
+                        case (int)CardStatus.Available:
                         {
                             var helper = new Helper();
 

@@ -99,18 +99,18 @@ namespace EgiftService
         {
             if (promoCode == null || !_certificates.TryGetValue(promoCode, out var certificate))
             {
-                return new CertificateInfoResponse { Status = 1 };
+                return new CertificateInfoResponse { Status = (int)CardStatus.NotFound };
             }
 
             var validity = DateTime.Parse(certificate.ValidityDate, CultureInfo.InvariantCulture);
-            certificate.Status = certificate.Balance <= 0 ? 2 : validity < DateTime.Today ? 3 : 4;
+            certificate.Status = (int)(certificate.Balance <= 0 ? CardStatus.Redeemed : validity < DateTime.Today ? CardStatus.Expire : CardStatus.Available);
             return certificate;
         }
 
         private CertificateUseResponse Use(CertificateUseRequest request)
         {
             var status = Info(request.PromoCode).Status;
-            if (status == 4)
+            if (status == (int)CardStatus.Available)
             {
                 var certificate = _certificates[request.PromoCode];
                 certificate.Balance = request.Amount.HasValue ? certificate.Balance - request.Amount.Value : 0;
